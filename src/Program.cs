@@ -57,11 +57,11 @@ namespace Portal.Desktop
 
                     var mainDir = new DirectoryInfo(MainPath);
                     // Release folders are tried in descending name order, so the highest-named
-                    // folder that loads wins.
+                    // folder that has a "runtimes" folder and loads wins.
                     var mainDirs = mainDir.EnumerateDirectories().OrderByDescending(x => x.Name).ToList();
                     foreach (var subDir in mainDirs)
                     {
-                        if (subDir.GetFiles("LibConducere.dll").Length == 1)
+                        if (subDir.GetFiles("LibConducere.dll").Length == 1 && Directory.Exists(Path.Combine(subDir.FullName, "runtimes")))
                         {
                             // Once a release has loaded, later folders are not decrypted again.
                             if (!Loaded)
@@ -105,7 +105,7 @@ namespace Portal.Desktop
                                         Environment.SetEnvironmentVariable(conf, data);
 
                                         // The application is started only when a "runtimes" folder
-                                        // exists. Otherwise the loop moves on to the next folder.
+                                        // exists. Folders without one are skipped before decryption.
                                         var mainType = main.GetType("Conductor.Main");
                                         var mainInst = Activator.CreateInstance(mainType);
 
@@ -126,6 +126,8 @@ namespace Portal.Desktop
                             }
                         }
                     }
+                    if (Error == "")
+                        Error = "No Release Found";
                 }
                 else
                 {
@@ -294,7 +296,7 @@ namespace Portal.Desktop
                             {
                                 if (item.Name.EndsWith(".dll"))
                                 {
-                                    var stream2 = item.Open();
+                                    using var stream2 = item.Open();
                                     byte[] zipData = null;
                                     Assembly assem;
                                     using (var memoryStream = new MemoryStream())
