@@ -72,9 +72,9 @@ namespace Portal.Desktop
                                 VersionPath = subDir.FullName;
                                 try
                                 {
-                                    var tempDir = Path.Combine(MainPath, subDir.Name);
+                                    var releaseDir = Path.Combine(MainPath, subDir.Name);
                                     // try to load as many libs as i can
-                                    if (Directory.Exists(Path.Combine(tempDir, "runtimes")))
+                                    if (Directory.Exists(Path.Combine(releaseDir, "runtimes")))
                                     {
                                         string sep = ";";
                                         string conf = "PATH";
@@ -94,10 +94,10 @@ namespace Portal.Desktop
                                         {
                                             data = data.TrimEnd(sep.ToCharArray());
                                         }
-                                        data = $"{data}{sep}{Path.Combine(tempDir, "runtimes/win-x64/native")}";
-                                        data = $"{data}{sep}{Path.Combine(tempDir, "runtimes/win7-x64/native")}";
-                                        data = $"{data}{sep}{Path.Combine(tempDir, "runtimes/linux-arm/native")}";
-                                        data = $"{data}{sep}{Path.Combine(tempDir, "runtimes/linux-arm64/native")}";
+                                        data = $"{data}{sep}{Path.Combine(releaseDir, "runtimes/win-x64/native")}";
+                                        data = $"{data}{sep}{Path.Combine(releaseDir, "runtimes/win7-x64/native")}";
+                                        data = $"{data}{sep}{Path.Combine(releaseDir, "runtimes/linux-arm/native")}";
+                                        data = $"{data}{sep}{Path.Combine(releaseDir, "runtimes/linux-arm64/native")}";
                                         data += sep; // at the end
                                         // This changes the variable only for this process, so that
                                         // native libraries shipped in the release folder can be
@@ -217,50 +217,50 @@ namespace Portal.Desktop
                     // The HMAC covers every byte from the start of the file to the end of the
                     // ciphertext. With a 16-byte IV the ciphertext starts at 27, and with length
                     // 1000 this is 1027 bytes.
-                    byte[] hash = new byte[index];
+                    byte[] hashedData = new byte[index];
 
-                    Array.Copy(data, 0, hash, 0, hash.Length);
+                    Array.Copy(data, 0, hashedData, 0, hashedData.Length);
 
                     byte[] key = new byte[32];
 
-                    int wseed = 0;
+                    int unwrapResult = 0;
 
                     // The native unwrap fills the 32-byte key and returns 1 on success. On any
-                    // other OS or architecture wseed stays 0 and loading fails with "File UnWrap
-                    // Failed".
+                    // other OS or architecture unwrapResult stays 0 and loading fails with
+                    // "File UnWrap Failed".
                     if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                        wseed = unWpr_x64(key, 32, 76, iv, iv.Length);
+                        unwrapResult = unWpr_x64(key, 32, 76, iv, iv.Length);
                     else if (Environment.OSVersion.Platform == PlatformID.Unix)
                     {
                         switch (System.Runtime.InteropServices.RuntimeInformation.OSArchitecture)
                         {
                             case Architecture.X64:
-                                wseed = unWpr_l_x64(key, 32, 76, iv, iv.Length);
+                                unwrapResult = unWpr_l_x64(key, 32, 76, iv, iv.Length);
                                 break;
                             case Architecture.Arm64:
-                                wseed = unWpr_l_arm_x64(key, 32, 76, iv, iv.Length);
+                                unwrapResult = unWpr_l_arm_x64(key, 32, 76, iv, iv.Length);
                                 break;
                             case Architecture.Arm:
-                                wseed = unWpr_l(key, 32, 76, iv, iv.Length);
+                                unwrapResult = unWpr_l(key, 32, 76, iv, iv.Length);
                                 break;
                         }
                     }
 
                     // The integrity check runs before any decryption, and any mismatch throws
                     // before a byte is decrypted.
-                    if (wseed == 1)
+                    if (unwrapResult == 1)
                     {
-                        byte[] hashData = new byte[data[index++]];
-                        Array.Copy(data, index, hashData, 0, hashData.Length);
+                        byte[] fileHash = new byte[data[index++]];
+                        Array.Copy(data, index, fileHash, 0, fileHash.Length);
 
                         using (var hmac = new HMACSHA256(key))
                         {
-                            var chash = hmac.ComputeHash(hash);
-                            if (chash.Length != hashData.Length)
+                            var chash = hmac.ComputeHash(hashedData);
+                            if (chash.Length != fileHash.Length)
                                 throw new Exception($"Invalid File Hash Length");
                             for (int i = 0; i < chash.Length; i++)
                             {
-                                if (chash[i] != hashData[i])
+                                if (chash[i] != fileHash[i])
                                     throw new Exception($"Invalid File Hash");
                             }
                         }
@@ -296,12 +296,12 @@ namespace Portal.Desktop
                             {
                                 if (item.Name.EndsWith(".dll"))
                                 {
-                                    using var stream2 = item.Open();
+                                    using var entryStream = item.Open();
                                     byte[] zipData = null;
                                     Assembly assem;
                                     using (var memoryStream = new MemoryStream())
                                     {
-                                        stream2.CopyTo(memoryStream);
+                                        entryStream.CopyTo(memoryStream);
                                         zipData = memoryStream.ToArray();
                                     }
                                     assem = Assembly.Load(zipData);
