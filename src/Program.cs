@@ -148,7 +148,7 @@ namespace Portal.Desktop
             System.Console.WriteLine($"Application Error");
             System.Console.WriteLine($"{Error}");
             // Waits for Enter so the error stays visible before the process exits.
-            string read = System.Console.ReadLine();
+            System.Console.ReadLine();
         }
 
         public static bool LoadDebug(string dir, string mainName, out Assembly main)
@@ -199,7 +199,7 @@ namespace Portal.Desktop
                     // giving the HMAC length, then the HMAC itself.
                     int index = 7;
 
-                    byte[] iv = new byte[Convert.ToInt32(data[6])];
+                    byte[] iv = new byte[data[6]];
 
                     Array.Copy(data, index, iv, 0, iv.Length);
                     index += iv.Length;
@@ -229,19 +229,19 @@ namespace Portal.Desktop
                     // other OS or architecture unwrapResult stays 0 and loading fails with
                     // "File UnWrap Failed".
                     if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                        unwrapResult = unWpr_x64(key, 32, 76, iv, iv.Length);
+                        unwrapResult = unWpr_x64(key, key.Length, 76, iv, iv.Length);
                     else if (Environment.OSVersion.Platform == PlatformID.Unix)
                     {
                         switch (System.Runtime.InteropServices.RuntimeInformation.OSArchitecture)
                         {
                             case Architecture.X64:
-                                unwrapResult = unWpr_l_x64(key, 32, 76, iv, iv.Length);
+                                unwrapResult = unWpr_l_x64(key, key.Length, 76, iv, iv.Length);
                                 break;
                             case Architecture.Arm64:
-                                unwrapResult = unWpr_l_arm_x64(key, 32, 76, iv, iv.Length);
+                                unwrapResult = unWpr_l_arm_x64(key, key.Length, 76, iv, iv.Length);
                                 break;
                             case Architecture.Arm:
-                                unwrapResult = unWpr_l(key, 32, 76, iv, iv.Length);
+                                unwrapResult = unWpr_l(key, key.Length, 76, iv, iv.Length);
                                 break;
                         }
                     }
@@ -298,13 +298,12 @@ namespace Portal.Desktop
                                 {
                                     using var entryStream = item.Open();
                                     byte[] zipData = null;
-                                    Assembly assem;
                                     using (var memoryStream = new MemoryStream())
                                     {
                                         entryStream.CopyTo(memoryStream);
                                         zipData = memoryStream.ToArray();
                                     }
-                                    assem = Assembly.Load(zipData);
+                                    var assem = Assembly.Load(zipData);
                                     if (assem.FullName.Contains(mainName))
                                     {
                                         main = assem;
